@@ -82,6 +82,24 @@ public sealed partial class PcanBusInterface : ICanBusInterface
         return Task.FromResult<CanFrame?>(null);
     }
 
+    public Task WriteAsync(CanFrame frame, CancellationToken ct)
+    {
+        var msgType = TPCANMessageType.PCAN_MESSAGE_STANDARD;
+        if (frame.IsExtendedFrame) msgType |= TPCANMessageType.PCAN_MESSAGE_EXTENDED;
+        if (frame.IsRtr) msgType |= TPCANMessageType.PCAN_MESSAGE_RTR;
+
+        // The driver buffer is always 8 bytes; LEN tells how many of them are the payload.
+        var msg = new TPCANMsg { ID = frame.Id, MSGTYPE = msgType, LEN = (byte)frame.Length, DATA = new byte[8] };
+        Array.Copy(frame.Data, msg.DATA, frame.Length);
+
+        var status = PCANBasic.Write(_channel, ref msg);
+        if (status != TPCANStatus.PCAN_ERROR_OK)
+        {
+            throw new InvalidOperationException($"PCAN Write Error: {status}");
+        }
+        return Task.CompletedTask;
+    }
+
     public ValueTask DisposeAsync()
     {
         CloseAsync(CancellationToken.None).GetAwaiter().GetResult();
@@ -120,6 +138,8 @@ public sealed partial class PcanBusInterface : ICanBusInterface
             125 => TPCANBaudrate.PCAN_BAUD_125K,
             100 => TPCANBaudrate.PCAN_BAUD_100K,
             50 => TPCANBaudrate.PCAN_BAUD_50K,
+            20 => TPCANBaudrate.PCAN_BAUD_20K,
+            10 => TPCANBaudrate.PCAN_BAUD_10K,
             _ => TPCANBaudrate.PCAN_BAUD_500K
         };
     }

@@ -1,0 +1,102 @@
+using System.Collections.Concurrent;
+using System.Text.Json;
+using ElviZo.Contracts.Sources;
+using ElviZo.Contracts.Sources.CanBus;
+using ElviZo.Logging;
+using TalmeDor.Sources.Abstractions;
+using TalmeDor.Sources.CanBus;
+
+namespace CanBus.Tests;
+
+/// <summary>
+/// Runs the adapter as a host does: made by the factory, seen only through ISourceAdapter. The
+/// adapter writes its default catalog beside the test assembly, so these tests share one class
+/// and run one at a time.
+/// </summary>
+public class AdapterTests
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
+
+    private static ISourceAdapter CreateAdapter(CanAdapterType type, string handle)
+    {
+        var dto = CanBusSourceSettingsCodec.Encode(new CanBusSourceOptions { AdapterType = type, DeviceHandle = handle });
+        dto.Name = "bench";
+        return new CanBusSourceAdapterFactory(NullAviLogger.Instance).Create(dto);
+    }
+
+    /// <summary>
+    /// Collects every published value and connection state, and waits for one that matches.
+    /// </summary>
+    private sealed class Recorder
+    {
+        private readonly BlockingCollection<SourceItemValue> _values = new();
+        public readonly BlockingCollection<SourceConnectionState> States = new();
+
+        public Recorder(ISourceAdapter adapter)
+        {
+            adapter.ValuesPublished += s => s.Values.ForEach(_values.Add);
+            adapter.ConnectionStateChanged += (state, _, _) => States.Add(state);
+        }
+
+        public SourceItemValue? WaitFor(string itemId, Func<SourceItemValue, bool>? match = null)
+        {
+            var deadline = DateTime.UtcNow + Wait;
+            while (_values.TryTake(out var value, (int)Math.Max(0, (deadline - DateTime.UtcNow).TotalMilliseconds)))
+            {
+                if (value.ItemId == itemId && (match == null || match(value))) return value;
+            }
+            return null;
+        }
+
+        public bool WaitForState(SourceConnectionState wanted)
+        {
+            while (States.TryTake(out var state, Wait))
+            {
+                if (state == wanted) return true;
+            }
+            return false;
+        }
+    }
+
+    private static JsonElement Json(SourceItemValue value) => JsonDocument.Parse(value.Value.JsonValue!).RootElement;
+
+    private static SourceCommandRequest SendRaw(string canId, string data) => new()
+    {
+        ItemId = "can:cmd:SendRaw",
+        Parameters = { ["canId"] = SourceValueData.FromObject(canId), ["data"] = SourceValueData.FromObject(data) }
+    };
+
+    [Fact]
+    public async Task VirtualBusAdapterRunsItsJobs()
+    {
+        var adapter = CreateAdapter(CanAdapterType.Virtual, "VirtualBus1");
+        var recorder = new Recorder(adapter);
+        await adapter.StartAsync();
+
+        Assert.True(recorder.WaitForState(SourceConnectionState.Connected));
+        Assert.NotNull(recorder.WaitFor("Battery Status"));
+
+        var catalog = await adapter.BrowseCatalogAsync(true);
+        Assert.Contains(catalog.Items, i => i.Id == "can:cmd:SendRaw" && i.Kind == SourceItemKind.Command);
+        var sendSignal = catalog.Items.Single(i => i.Id == "can:cmd:SendSignal");
+        Assert.Equal(["can:msg:Raw"], sendSignal.Parameters.Single(p => p.Name == "signalId").AllowedValues!);
+
+        var sent = await adapter.ExecuteAsync(SendRaw("123", "7D00DC5015"));
+        Assert.True(sent.Success, sent.Error);
+        var battery = recorder.WaitFor("Battery Status", v => Json(v).GetProperty("voltage").GetDouble() == 12.5);
+        Assert.NotNull(battery);
+        Assert.Equal((10.0, 85.0, 1.0), (Json(battery).GetProperty("current").GetDouble(),
+            Json(battery).GetProperty("stateOfCharge").GetDouble(), Json(battery).GetProperty("isCharging").GetDouble()));
+
+        var unknown = await adapter.ExecuteAsync(new SourceCommandRequest { ItemId = "can:cmd:Nope" });
+        Assert.Equal((false, "Unknown command."), (unknown.Success, unknown.Error));
+        var odd = await adapter.ExecuteAsync(SendRaw("123", "1A2"));
+        Assert.False(odd.Success);
+        Assert.StartsWith("Execute failed", odd.Error);
+
+        await adapter.StopAsync();
+        Assert.True(recorder.WaitForState(SourceConnectionState.Disconnected));
+        var refreshed = await adapter.RefreshValuesAsync(null);
+        Assert.Equal(false, refreshed.Values.Single(v => v.ItemId == "_meta:connected").Value.BoolValue);
+    }
+}
