@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using TalmeDor.Sources.CanBus;
 
 namespace CanBus.Tests;
@@ -17,5 +19,28 @@ public class InterfaceTests
         Assert.Equal([1, 2, 3], frame.Data);
         Assert.True(frame.IsExtendedFrame);
         Assert.False(frame.IsRtr);
+    }
+
+    [Fact]
+    public async Task TcpBridgeFramesCrossInTheBridgeFraming()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        await using var bus = new TcpCanBridgeInterface($"127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}");
+        var accept = listener.AcceptTcpClientAsync();
+        await bus.OpenAsync(CancellationToken.None);
+        using var bridge = await accept;
+        var stream = bridge.GetStream();
+
+        await bus.WriteAsync(new CanFrame { Id = 0x18FEF100, Data = [0xAA, 0xBB], IsExtendedFrame = true }, CancellationToken.None);
+        var written = new byte[8];
+        await stream.ReadExactlyAsync(written);
+        Assert.Equal([0x00, 0xF1, 0xFE, 0x18, 0x01, 0x02, 0xAA, 0xBB], written);
+
+        await stream.WriteAsync(new byte[] { 0x23, 0x01, 0x00, 0x00, 0x02, 0x03, 1, 2, 3 });
+        var frame = await bus.ReadAsync(CancellationToken.None);
+        Assert.Equal((0x123u, false, true), (frame!.Id, frame.IsExtendedFrame, frame.IsRtr));
+        Assert.Equal([1, 2, 3], frame.Data);
+        listener.Stop();
     }
 }
