@@ -99,4 +99,19 @@ public class AdapterTests
         var refreshed = await adapter.RefreshValuesAsync(null);
         Assert.Equal(false, refreshed.Values.Single(v => v.ItemId == "_meta:connected").Value.BoolValue);
     }
+
+    [Fact]
+    public async Task DefaultCatalogDecodesEngineRpmAndRawFrames()
+    {
+        var adapter = CreateAdapter(CanAdapterType.Virtual, "VirtualBus2");
+        var recorder = new Recorder(adapter);
+        await adapter.StartAsync();
+
+        var rpm = recorder.WaitFor("Engine RPM");
+        var raw = recorder.WaitFor("Raw", v => Json(v).GetProperty("canId").GetString() == "0x123");
+        await adapter.StopAsync();
+
+        Assert.InRange(Json(rpm!).GetProperty("rpm").GetDouble(), 800, 3000);
+        Assert.Equal(8, Json(raw!).GetProperty("length").GetInt32());
+    }
 }

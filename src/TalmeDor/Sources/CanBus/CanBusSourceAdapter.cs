@@ -118,6 +118,7 @@ public sealed class CanBusSourceAdapter : SourceAdapterBase
                             displayName = "Raw CAN Frame",
                             category = "Built-in",
                             mode = "Raw",
+                            builtIn = true,
                             writable = true,
                             notifiable = true,
                             fields = new object[]
@@ -143,7 +144,7 @@ public sealed class CanBusSourceAdapter : SourceAdapterBase
                             category = "Engine",
                             fields = new[]
                             {
-                                new { name = "rpm", displayName = "RPM", valueType = "Double", unit = "rpm", transform = "(A*256+B)/4", notifiable = true }
+                                new { name = "rpm", displayName = "RPM", valueType = "Double", unit = "rpm", formula = "(A*256+B)/4", notifiable = true }
                             }
                         },
                         new
