@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using ElviZo.Contracts.Sources;
 using ElviZo.Contracts.Sources.CanBus;
@@ -113,5 +115,25 @@ public class AdapterTests
 
         Assert.InRange(Json(rpm!).GetProperty("rpm").GetDouble(), 800, 3000);
         Assert.Equal(8, Json(raw!).GetProperty("length").GetInt32());
+    }
+
+    [Fact]
+    public async Task QuietBusStillGetsTheObd2Poll()
+    {
+        // A bridge that sends nothing: the poll must not wait for a frame to arrive first.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var adapter = CreateAdapter(CanAdapterType.TcpBridge, $"127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}");
+        await adapter.StartAsync();
+        using var bridge = await listener.AcceptTcpClientAsync();
+
+        var request = new byte[14];
+        using var oneSecond = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+        await bridge.GetStream().ReadExactlyAsync(request, oneSecond.Token);
+        await adapter.StopAsync();
+        listener.Stop();
+
+        Assert.Equal(0x7DFu, BitConverter.ToUInt32(request, 0));
+        Assert.Equal([0x02, 0x01, 0x0C], request[6..9]);
     }
 }

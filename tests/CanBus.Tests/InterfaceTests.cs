@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using TalmeDor.Sources.CanBus;
@@ -42,5 +43,36 @@ public class InterfaceTests
         Assert.Equal((0x123u, false, true), (frame!.Id, frame.IsExtendedFrame, frame.IsRtr));
         Assert.Equal([1, 2, 3], frame.Data);
         listener.Stop();
+    }
+
+    [Fact]
+    public async Task Elm327StandInReadsBackAWrittenFrameAndAQuietReadIsNull()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root)!;
+        using var standIn = Process.Start(new ProcessStartInfo("python3", Path.Combine(root, "stubs", "elm327.py")) { RedirectStandardOutput = true })!;
+        try
+        {
+            await using var bus = new Elm327BusInterface(standIn.StandardOutput.ReadLine()!);
+            await bus.OpenAsync(CancellationToken.None);
+
+            // The timeout only keeps a read that waits for a frame from hanging the test.
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+            Assert.Null(await bus.ReadAsync(timeout.Token));
+            Assert.False(timeout.IsCancellationRequested);
+
+            await bus.WriteAsync(new CanFrame { Id = 0x7DF, Data = [0x02, 0x01, 0x0C] }, CancellationToken.None);
+            CanFrame? frame = null;
+            for (var deadline = DateTime.UtcNow.AddSeconds(3); frame == null && DateTime.UtcNow < deadline;)
+            {
+                frame = await bus.ReadAsync(CancellationToken.None);
+            }
+            Assert.Equal(0x7DFu, frame!.Id);
+            Assert.Equal([0x02, 0x01, 0x0C], frame.Data);
+        }
+        finally
+        {
+            standIn.Kill();
+        }
     }
 }

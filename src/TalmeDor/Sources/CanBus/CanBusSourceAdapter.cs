@@ -213,8 +213,8 @@ public sealed class CanBusSourceAdapter : SourceAdapterBase
     private async Task RunSupervisorAsync(CancellationToken ct)
     {
         long lastObd2PollTicks = 0;
-        // Polling is checked only after each read returns, so the effective interval is at least
-        // the read wait time, whatever PollIntervalMs says.
+        // Polling is checked after each read returns; reads give null after a short wait on a
+        // quiet bus, so polls keep to PollIntervalMs.
         long obd2PollTicksInterval = TimeSpan.FromMilliseconds(_options.PollIntervalMs).Ticks;
 
         while (!ct.IsCancellationRequested)

@@ -76,17 +76,14 @@ public sealed class Elm327BusInterface : ICanBusInterface
 
     public Task<CanFrame?> ReadAsync(CancellationToken ct)
     {
-        while (!ct.IsCancellationRequested)
+        if (_rxQueue.TryDequeue(out var frame))
         {
-            if (_rxQueue.TryDequeue(out var frame))
-            {
-                return Task.FromResult<CanFrame?>(frame);
-            }
-            // Polls the queue every 10 ms and blocks the calling thread; on cancellation it
-            // returns null instead of throwing.
-            Thread.Sleep(10);
+            return Task.FromResult<CanFrame?>(frame);
         }
-        return Task.FromResult<CanFrame?>(null);
+        // One 10 ms wait, blocking the calling thread, then null when still nothing came, so the
+        // caller's poll timer runs: an ELM327 sends nothing unasked.
+        Thread.Sleep(10);
+        return Task.FromResult(_rxQueue.TryDequeue(out frame) ? frame : null);
     }
 
     public Task WriteAsync(CanFrame frame, CancellationToken ct)
@@ -98,7 +95,9 @@ public sealed class Elm327BusInterface : ICanBusInterface
         // ID is padded to three hex digits, e.g. ID 0x7DF, length 8, data "0201..." gives
         // "S7DF80201...".
         var command = $"S{frame.Id:X3}{frame.Length}{hexData}";
-        SendCommand(command);
+        // Written directly: SendCommand's wait and drain are for the initialisation only, and
+        // would race the receive thread for the replies.
+        _port.WriteLine(command);
         return Task.CompletedTask;
     }
 

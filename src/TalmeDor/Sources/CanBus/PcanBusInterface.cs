@@ -46,7 +46,9 @@ public sealed partial class PcanBusInterface : ICanBusInterface
 
     public Task<CanFrame?> ReadAsync(CancellationToken ct)
     {
-        while (!ct.IsCancellationRequested)
+        // Two reads at most: the frame that is waiting, or one more after a short wait, so the
+        // caller's poll timer runs on a quiet bus.
+        for (int attempt = 0; attempt < 2 && !ct.IsCancellationRequested; attempt++)
         {
             // The driver timestamp is discarded; frames are stamped with the host time at read.
             var status = PCANBasic.Read(_channel, out var msg, out var timestamp);
@@ -66,11 +68,11 @@ public sealed partial class PcanBusInterface : ICanBusInterface
             }
             else if (status == TPCANStatus.PCAN_ERROR_QRCVEMPTY)
             {
-                Thread.Sleep(10);
+                if (attempt == 0) Thread.Sleep(10);
             }
             else if (status == TPCANStatus.PCAN_ERROR_ILLHW || status == TPCANStatus.PCAN_ERROR_NETINUSE)
             {
-                // Transient hardware/network states, keep trying
+                // Transient hardware/network states: wait, then try once more
                 Thread.Sleep(100);
             }
             else
@@ -78,7 +80,7 @@ public sealed partial class PcanBusInterface : ICanBusInterface
                 throw new InvalidOperationException($"PCAN Read Error: {status}");
             }
         }
-        // Returns null only when cancelled.
+        // Null when no frame came, or when cancelled.
         return Task.FromResult<CanFrame?>(null);
     }
 

@@ -43,7 +43,15 @@ public sealed class TcpCanBridgeInterface : ICanBusInterface
 
     public async Task<CanFrame?> ReadAsync(CancellationToken ct)
     {
-        if (_stream == null) return null;
+        if (_stream == null || _client == null) return null;
+
+        // A frame is started only when bytes are there, after at most one short wait, so a quiet
+        // bridge gives null and the caller's poll timer runs; a started frame is read whole.
+        if (_client.Available == 0)
+        {
+            await Task.Delay(10, ct);
+            if (_client.Available == 0) return null;
+        }
 
         // Read TCP encapsulated frame: [CanId (4 bytes)] [Flags (1 byte)] [Length (1 byte)] [Data (Length bytes)]
         var header = new byte[6];

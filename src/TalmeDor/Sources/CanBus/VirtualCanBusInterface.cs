@@ -48,16 +48,15 @@ public sealed class VirtualCanBusInterface : ICanBusInterface
 
     public async Task<CanFrame?> ReadAsync(CancellationToken ct)
     {
-        while (_isOpen && !ct.IsCancellationRequested)
+        if (!_isOpen) return null;
+        if (_rxQueue.TryDequeue(out var frame))
         {
-            if (_rxQueue.TryDequeue(out var frame))
-            {
-                return frame;
-            }
-            // Cancelling the token during the wait throws instead of returning null.
-            await Task.Delay(10, ct);
+            return frame;
         }
-        return null;
+        // One short wait, then null when still nothing came, so the caller's poll timer runs on a
+        // quiet bus. Cancelling the token during the wait throws instead of returning null.
+        await Task.Delay(10, ct);
+        return _rxQueue.TryDequeue(out frame) ? frame : null;
     }
 
     public Task WriteAsync(CanFrame frame, CancellationToken ct)
