@@ -35,4 +35,31 @@ public class DecoderTests
 
         Assert.Null(J1939ProtocolHandler.Parse(new CanFrame { Id = 0x0CF00401 }));
     }
+
+    [Fact]
+    public void MotorolaSignalFromDbcReadsAcrossTheByte()
+    {
+        var path = Path.GetTempFileName();
+        File.WriteAllText(path, "BO_ 1280 Test: 8 ECU\n SG_ Speed : 7|16@0+ (1,0) [0|65535] \"\" ECU\n");
+        var field = DbcParser.Parse(path)[0].Fields[0];
+        File.Delete(path);
+
+        Assert.Equal(4660.0, CanBusFrameDecoder.DecodeRaw(new CanFrame { Data = [0x12, 0x34] }, field));
+    }
+
+    [Fact]
+    public void EncodeThenDecodeGivesTheValueBackAndKeepsTheOtherBits()
+    {
+        var volt = new CanBusCatalogField { StartBit = 0, Length = 16, Factor = 0.1 };
+        var data = new byte[8];
+        CanBusFrameEncoder.EncodeRaw(data, 2.3, volt);
+        Assert.Equal(2.3, CanBusFrameDecoder.DecodeRaw(new CanFrame { Data = data }, volt), 9);
+
+        // Bits 3..0 of byte 0, then bits 7..0 of byte 1.
+        var crossing = new CanBusCatalogField { StartBit = 3, Length = 12, IsMotorola = true };
+        byte[] frame = [0xFF, 0xFF, 0xFF];
+        CanBusFrameEncoder.EncodeRaw(frame, 0xABC, crossing);
+        Assert.Equal([0xFA, 0xBC, 0xFF], frame);
+        Assert.Equal(0xABC, CanBusFrameDecoder.DecodeRaw(new CanFrame { Data = frame }, crossing));
+    }
 }

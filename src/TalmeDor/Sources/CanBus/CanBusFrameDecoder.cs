@@ -81,12 +81,12 @@ public static class CanBusFrameDecoder
         ulong result = 0;
         if (isMotorola)
         {
-            // Motorola walks downward from startBit, putting the first bit read into the most
-            // significant result bit; it stops at bit 0.
-            for (int i = 0; i < bitLength; i++)
+            // Motorola walks downward from startBit, its most significant bit, putting the first
+            // bit read into the most significant result bit; after bit 0 of a byte it goes on at
+            // bit 7 of the next byte, as DBC's @0 means.
+            int bitPos = startBit;
+            for (int i = 0; i < bitLength; i++, bitPos = bitPos % 8 == 0 ? bitPos + 15 : bitPos - 1)
             {
-                int bitPos = startBit - i;
-                if (bitPos < 0) break;
                 int byteIdx = bitPos / 8;
                 int bitIdx = bitPos % 8;
                 if (byteIdx < data.Length)

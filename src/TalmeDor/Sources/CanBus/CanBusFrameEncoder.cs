@@ -9,9 +9,9 @@ public static class CanBusFrameEncoder
         if (!field.StartBit.HasValue || !field.Length.HasValue) return;
         if (field.Factor == 0) return;
 
-        // The quotient is truncated toward zero; e.g. value 10.05 with factor 0.1 and offset 0 can
-        // give 100 rather than 101.
-        long rawValue = (long)((physicalValue - field.Offset) / field.Factor);
+        // Rounded to the nearest raw value, so 2.3 with factor 0.1 gives 23 even though the
+        // quotient comes out as 22.999...
+        long rawValue = (long)Math.Round((physicalValue - field.Offset) / field.Factor, MidpointRounding.AwayFromZero);
         // A negative raw value keeps its two's-complement bits, so only the low bitLength bits end
         // up in the frame.
         ulong val = (ulong)rawValue;
@@ -19,12 +19,11 @@ public static class CanBusFrameEncoder
 
         if (field.IsMotorola)
         {
-            for (int i = 0; i < bitLength; i++)
+            // The Motorola bit order matches DecodeRaw, so encoding and then decoding a field
+            // gives back the same raw value: after bit 0 of a byte comes bit 7 of the next byte.
+            int bitPos = field.StartBit!.Value;
+            for (int i = 0; i < bitLength; i++, bitPos = bitPos % 8 == 0 ? bitPos + 15 : bitPos - 1)
             {
-                // The Motorola bit order matches DecodeRaw, so encoding and then decoding a field
-                // gives back the same raw value.
-                int bitPos = field.StartBit!.Value - i;
-                if (bitPos < 0) break;
                 int byteIdx = bitPos / 8;
                 int bitIdx = bitPos % 8;
                 if (byteIdx < frameData.Length)
