@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 
@@ -26,9 +27,40 @@ public sealed class SocketCanInterface : ICanBusInterface
             throw new PlatformNotSupportedException("SocketCAN is only supported on Linux.");
         }
 
-        // Platform check runs first, so other systems fail before any socket is created.
-        _socket = new Socket(AddressFamily.Max, SocketType.Raw, ProtocolType.Icmp);
+        // Platform check runs first, so other systems fail before any socket is created. This is
+        // socket(AF_CAN, SOCK_RAW, CAN_RAW), bound to the named interface so that it receives from
+        // and sends to that interface alone.
+        _socket = new Socket(AddressFamily.ControllerAreaNetwork, SocketType.Raw, ProtocolType.Raw);
+        _socket.Bind(new CanEndPoint(_interfaceName));
         await Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// A sockaddr_can: the address family, then the interface index at byte offset 4.
+    /// </summary>
+    private sealed class CanEndPoint : EndPoint
+    {
+        private const int SockAddrCanSize = 24;
+        private readonly int _ifIndex;
+
+        public CanEndPoint(string interfaceName)
+        {
+            _ifIndex = (int)if_nametoindex(interfaceName);
+            // Index 0 would bind to every CAN interface rather than the one named.
+            if (_ifIndex == 0) throw new IOException($"No network interface named '{interfaceName}'.");
+        }
+
+        public override AddressFamily AddressFamily => AddressFamily.ControllerAreaNetwork;
+
+        public override SocketAddress Serialize()
+        {
+            var address = new SocketAddress(AddressFamily.ControllerAreaNetwork, SockAddrCanSize);
+            BitConverter.TryWriteBytes(address.Buffer.Span.Slice(4), _ifIndex);
+            return address;
+        }
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern uint if_nametoindex(string name);
     }
 
     public async Task CloseAsync(CancellationToken ct)
