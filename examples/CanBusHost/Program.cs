@@ -51,7 +51,7 @@ while (Console.ReadLine() is { } line)
             break;
         case "test":
             var tested = await adapter.TestConnectionAsync();
-            Console.WriteLine(tested.Success ? "ok" : "error");
+            Console.WriteLine(tested.Success ? "ok" : $"error: {tested.Error}");
             break;
         case "quit":
             await adapter.StopAsync();

@@ -136,4 +136,19 @@ public class AdapterTests
         Assert.Equal(0x7DFu, BitConverter.ToUInt32(request, 0));
         Assert.Equal([0x02, 0x01, 0x0C], request[6..9]);
     }
+
+    [Fact]
+    public async Task TestConnectionOpensTheDeviceWhenNotStarted()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+
+        var absent = await CreateAdapter(CanAdapterType.TcpBridge, $"127.0.0.1:{closedPort}").TestConnectionAsync();
+        Assert.False(absent.Success);
+        Assert.False(string.IsNullOrEmpty(absent.Error));
+
+        Assert.True((await CreateAdapter(CanAdapterType.Virtual, "VirtualBus1").TestConnectionAsync()).Success);
+    }
 }

@@ -31,4 +31,5 @@ public sealed class SourceCommandResult
 public sealed class SourceTestResult
 {
     public bool Success { get; set; }
+    public string? Error { get; set; }
 }

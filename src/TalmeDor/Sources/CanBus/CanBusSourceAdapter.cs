@@ -232,15 +232,7 @@ public sealed class CanBusSourceAdapter : SourceAdapterBase
                     // it.
                     CleanupInterface();
 
-                    // Instantiate proper interface
-                    _canInterface = _options.AdapterType switch
-                    {
-                        CanAdapterType.Elm327 => new Elm327BusInterface(_options.DeviceHandle, 115200),
-                        CanAdapterType.SocketCan => new SocketCanInterface(_options.DeviceHandle),
-                        CanAdapterType.TcpBridge => new TcpCanBridgeInterface(_options.DeviceHandle),
-                        CanAdapterType.Virtual => new VirtualCanBusInterface(_options.DeviceHandle),
-                        _ => new PcanBusInterface(_options.DeviceHandle, _options.BitrateKbps)
-                    };
+                    _canInterface = CreateInterface();
 
                     await _canInterface.OpenAsync(ct);
                     _log.Info($"[{SourceName}] Connected to {_options.DeviceHandle}.");
@@ -289,6 +281,18 @@ public sealed class CanBusSourceAdapter : SourceAdapterBase
             }
         }
     }
+
+    /// <summary>
+    /// Instantiates the interface for the configured adapter type and device handle.
+    /// </summary>
+    private ICanBusInterface CreateInterface() => _options.AdapterType switch
+    {
+        CanAdapterType.Elm327 => new Elm327BusInterface(_options.DeviceHandle, 115200),
+        CanAdapterType.SocketCan => new SocketCanInterface(_options.DeviceHandle),
+        CanAdapterType.TcpBridge => new TcpCanBridgeInterface(_options.DeviceHandle),
+        CanAdapterType.Virtual => new VirtualCanBusInterface(_options.DeviceHandle),
+        _ => new PcanBusInterface(_options.DeviceHandle, _options.BitrateKbps)
+    };
 
     private async Task PollObd2Async(CancellationToken ct)
     {
@@ -639,10 +643,23 @@ public sealed class CanBusSourceAdapter : SourceAdapterBase
         }
     }
 
-    protected override Task<SourceTestResult> OnTestConnectionAsync(CancellationToken ct)
+    protected override async Task<SourceTestResult> OnTestConnectionAsync(CancellationToken ct)
     {
-        // Always reports success without touching the bus.
-        return Task.FromResult(new SourceTestResult { Success = true });
+        // An interface the supervisor holds open answers for itself; otherwise one is opened and
+        // closed again, so an absent device fails the test with the reason.
+        if (_canInterface?.IsOpen == true) return new SourceTestResult { Success = true };
+
+        try
+        {
+            await using var probe = CreateInterface();
+            await probe.OpenAsync(ct);
+            await probe.CloseAsync(ct);
+            return new SourceTestResult { Success = true };
+        }
+        catch (Exception ex)
+        {
+            return new SourceTestResult { Success = false, Error = ex.Message };
+        }
     }
 
     protected override Task<SourceValuesSnapshot> OnRefreshValuesAsync(IReadOnlyCollection<string>? itemIds, CancellationToken ct)
