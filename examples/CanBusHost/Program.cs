@@ -39,7 +39,7 @@ while (Console.ReadLine() is { } line)
             break;
         case "write" when parts.Length > 2:
             // The JSON is the rest of the line, spaces included.
-            var json = line.Substring(line.IndexOf(parts[1], StringComparison.Ordinal) + parts[1].Length).Trim();
+            var json = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries)[2];
             var written = await adapter.WriteAsync(new SourceWriteRequest { ItemId = parts[1], Value = SourceValueData.FromJson(json) });
             Console.WriteLine(written.Success ? "ok" : $"error: {written.Error}");
             break;

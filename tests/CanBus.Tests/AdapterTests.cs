@@ -32,12 +32,12 @@ public class AdapterTests
     private sealed class Recorder
     {
         private readonly BlockingCollection<SourceItemValue> _values = new();
-        public readonly BlockingCollection<SourceConnectionState> States = new();
+        private readonly BlockingCollection<SourceConnectionState> _states = new();
 
         public Recorder(ISourceAdapter adapter)
         {
             adapter.ValuesPublished += s => s.Values.ForEach(_values.Add);
-            adapter.ConnectionStateChanged += (state, _, _) => States.Add(state);
+            adapter.ConnectionStateChanged += (state, _, _) => _states.Add(state);
         }
 
         public SourceItemValue? WaitFor(string itemId, Func<SourceItemValue, bool>? match = null)
@@ -52,7 +52,7 @@ public class AdapterTests
 
         public bool WaitForState(SourceConnectionState wanted)
         {
-            while (States.TryTake(out var state, Wait))
+            while (_states.TryTake(out var state, Wait))
             {
                 if (state == wanted) return true;
             }
