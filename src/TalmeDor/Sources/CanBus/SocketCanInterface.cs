@@ -74,6 +74,11 @@ public sealed class SocketCanInterface : ICanBusInterface
     {
         if (_socket == null) return null;
 
+        // A frame is read only when the socket is readable, after at most one short wait, so a quiet
+        // bus gives null and the caller's poll timer runs. Poll rather than Available: a CAN raw
+        // socket has no FIONREAD.
+        if (!_socket.Poll(TimeSpan.FromMilliseconds(10), SelectMode.SelectRead)) return null;
+
         // Read 16-byte can_frame struct from socket
         var buffer = new byte[16];
         var received = await _socket.ReceiveAsync(buffer, SocketFlags.None, ct);
