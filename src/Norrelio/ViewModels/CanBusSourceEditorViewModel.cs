@@ -168,12 +168,16 @@ public partial class CanBusSourceEditorViewModel : ObservableObject, ISourceEdit
         IsSaving = true;
         try
         {
+            // Settings the editor does not show are carried over from the stored source.
+            var stored = _originalSource != null ? CanBusSourceSettingsCodec.Decode(_originalSource) : new CanBusSourceOptions();
             var options = new CanBusSourceOptions
             {
                 AdapterType = AdapterType,
                 DeviceHandle = DeviceHandle.Trim(),
                 BitrateKbps = BitrateKbps,
-                CatalogPath = string.Empty,
+                BitrateAutoDetect = stored.BitrateAutoDetect,
+                CatalogPath = stored.CatalogPath,
+                ResponseTimeoutMs = stored.ResponseTimeoutMs,
                 PollIntervalMs = PollIntervalMs,
                 ReconnectIntervalMs = ReconnectIntervalMs,
                 Notes = Notes
@@ -186,10 +190,12 @@ public partial class CanBusSourceEditorViewModel : ObservableObject, ISourceEdit
                 Name = Name.Trim(),
                 Enabled = Enabled,
                 HostOrUrl = options.DeviceHandle,
-                Notes = Notes.Trim()
+                Notes = Notes.Trim(),
+                Settings = new Dictionary<string, string>(_originalSource?.Settings ?? new())
             };
 
-            // Runs after the DTO is built, so the encoded settings are written onto this DTO.
+            // Runs after the DTO is built, so the encoded settings are written onto this DTO over a
+            // copy of the stored ones, and keys of other owners are kept.
             CanBusSourceSettingsCodec.Encode(options, dto);
 
             var response = await _ipcClient.SendAsync(new IpcRequestEnvelope
