@@ -4,19 +4,24 @@
 It reaches no vehicle: it opens a pseudo-terminal, prints its path (the device handle), answers
 each AT command with OK and the '>' prompt, and sends each frame command that Elm327BusInterface
 writes ("S", 3 hex digits of id, one length digit, hex data) back as a received line: the id, the
-length, then the data bytes, separated by spaces.
+length as two hex digits, then the data bytes, separated by spaces until ATS0 turns spaces off.
 """
 import os
 import tty
 
+spaces = True
+
 
 def reply(command):
+    global spaces
     if command.upper().startswith("AT"):
+        if command.upper() in ("ATZ", "ATS0", "ATS1"):
+            spaces = command.upper() != "ATS0"
         return "OK"
     if command.startswith("S") and len(command) >= 5:
         frame_id, length, data = command[1:4], int(command[4], 16), command[5:]
         data_bytes = [data[i:i + 2] for i in range(0, len(data), 2)]
-        return " ".join([frame_id, str(length)] + data_bytes)
+        return (" " if spaces else "").join([frame_id, f"{length:02X}"] + data_bytes)
     return "?"
 
 

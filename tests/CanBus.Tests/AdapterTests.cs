@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
@@ -19,9 +20,9 @@ public class AdapterTests
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
 
-    private static ISourceAdapter CreateAdapter(CanAdapterType type, string handle)
+    private static ISourceAdapter CreateAdapter(CanAdapterType type, string handle, string catalogPath = "")
     {
-        var dto = CanBusSourceSettingsCodec.Encode(new CanBusSourceOptions { AdapterType = type, DeviceHandle = handle });
+        var dto = CanBusSourceSettingsCodec.Encode(new CanBusSourceOptions { AdapterType = type, DeviceHandle = handle, CatalogPath = catalogPath });
         dto.Name = "bench";
         return new CanBusSourceAdapterFactory(NullAviLogger.Instance).Create(dto);
     }
@@ -115,6 +116,47 @@ public class AdapterTests
 
         Assert.InRange(Json(rpm!).GetProperty("rpm").GetDouble(), 800, 3000);
         Assert.Equal(8, Json(raw!).GetProperty("length").GetInt32());
+    }
+
+    [Fact]
+    public async Task ConfiguredCatalogIsLoadedAndABadEntryOrValueFailsAlone()
+    {
+        var dir = Directory.CreateTempSubdirectory("canbus-adapter").FullName;
+        var path = Path.Combine(dir, "catalog.json");
+        File.WriteAllText(path, """
+            { "messages": [ { "messageType": "Bad", "mode": "Raw", "canId": "0xZZ" },
+              { "messageType": "Lamp", "mode": "Raw", "canId": "0x300", "writable": true,
+                "fields": [ { "name": "level", "startBit": 0, "length": 8, "factor": 0.5, "writable": true } ] } ] }
+            """);
+        var adapter = CreateAdapter(CanAdapterType.Virtual, "VirtualBus1", path);
+        var recorder = new Recorder(adapter);
+        var culture = CultureInfo.CurrentCulture;
+        try
+        {
+            await adapter.StartAsync();
+            Assert.True(recorder.WaitForState(SourceConnectionState.Connected));
+            Assert.Contains((await adapter.BrowseCatalogAsync(false)).Items, i => i.Id == "Lamp");
+
+            // A host whose locale writes 2,5 still means 2.5 when the command says "2.5".
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            var sent = await adapter.ExecuteAsync(new SourceCommandRequest
+            {
+                ItemId = "can:cmd:SendSignal",
+                Parameters = { ["signalId"] = SourceValueData.FromObject("can:msg:Lamp"), ["value"] = SourceValueData.FromObject("2.5") }
+            });
+            Assert.True(sent.Success, sent.Error);
+            Assert.NotNull(recorder.WaitFor("Lamp", v => Json(v).GetProperty("level").GetDouble() == 2.5));
+
+            // The built-in Raw message is writable but has no id of its own to send on.
+            var raw = await adapter.WriteAsync(new SourceWriteRequest { ItemId = "Raw", Value = SourceValueData.FromJson("{}") });
+            Assert.False(raw.Success);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+            await adapter.StopAsync();
+            Directory.Delete(dir, true);
+        }
     }
 
     [Fact]

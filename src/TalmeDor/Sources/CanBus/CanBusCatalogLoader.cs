@@ -38,8 +38,7 @@ public sealed class CanBusCatalogLoader
         // A bare file name or null path yields no directory, so the .dbc scan is skipped.
         if (!string.IsNullOrWhiteSpace(dir) && Directory.Exists(dir))
         {
-            // One failing .dbc file stops the loop, but messages added from earlier files stay in
-            // the result.
+            // One failing .dbc file is skipped, so the files after it still load.
             try
             {
                 // The extension is matched case-insensitively in code, so ".DBC" and ".dbc" both
@@ -47,8 +46,12 @@ public sealed class CanBusCatalogLoader
                 var dbcFiles = Directory.GetFiles(dir, "*.*").Where(f => f.EndsWith(".dbc", StringComparison.OrdinalIgnoreCase));
                 foreach (var f in dbcFiles)
                 {
-                    var dbcMessages = DbcParser.Parse(f);
-                    result.Messages.AddRange(dbcMessages);
+                    try
+                    {
+                        var dbcMessages = DbcParser.Parse(f);
+                        result.Messages.AddRange(dbcMessages);
+                    }
+                    catch { /* ignore malformed .dbc file */ }
                 }
             }
             catch { /* ignore directory access errors */ }

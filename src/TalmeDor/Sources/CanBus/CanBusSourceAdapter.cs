@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using ElviZo.Contracts.Sources;
 using ElviZo.Contracts.Sources.CanBus;
@@ -50,8 +51,8 @@ public sealed class CanBusSourceAdapter : SourceAdapterBase
 
     protected override async Task OnStartAsync(CancellationToken ct)
     {
-        // The default path always overwrites any configured CatalogPath, so the fallback inside
-        // LoadCatalog is reached only if this assignment is removed.
+        // A configured CatalogPath is kept; an unset one is pointed at the default, so the fallback
+        // inside LoadCatalog is reached only if that assignment is removed.
         EnsureDefaultCatalog();
         LoadCatalog();
 
@@ -93,12 +94,12 @@ public sealed class CanBusSourceAdapter : SourceAdapterBase
     }
 
     /// <summary>
-    /// Points the catalog path to the default location and writes a default CAN Bus catalog there if none exists.
+    /// Points an unset catalog path to the default location and writes a default CAN Bus catalog there if none exists.
     /// </summary>
     private void EnsureDefaultCatalog()
     {
         string defaultPath = Path.Combine(AppContext.BaseDirectory, "Data", "canbus_catalog.json");
-        _options.CatalogPath = defaultPath;
+        if (string.IsNullOrWhiteSpace(_options.CatalogPath)) _options.CatalogPath = defaultPath;
 
         if (!File.Exists(defaultPath))
         {
@@ -348,18 +349,21 @@ public sealed class CanBusSourceAdapter : SourceAdapterBase
             {
                 if (!string.IsNullOrWhiteSpace(msg.ResponseCanId) && !string.IsNullOrWhiteSpace(msg.Pid))
                 {
-                    // Hex ids are parsed on every frame for every message; a malformed id throws
-                    // out of this method and the supervisor treats it as an interface error and
-                    // reconnects.
-                    uint respId = Convert.ToUInt32(msg.ResponseCanId, 16);
-                    byte pid = Convert.ToByte(msg.Pid, 16);
-                    byte modeResp = (byte)(msg.Obd2Mode + 0x40); // e.g. Mode 01 + 40 = 41
-
-                    // Response frame bytes: [Length, Mode + 40, PID, Data...]
-                    if (frame.Id == respId && frame.Length >= 3 && frame.Data[1] == modeResp && frame.Data[2] == pid)
+                    // Hex ids are parsed on every frame for every message; a malformed id or PID
+                    // only keeps its own message from matching.
+                    try
                     {
-                        isMatch = true;
+                        uint respId = Convert.ToUInt32(msg.ResponseCanId, 16);
+                        byte pid = Convert.ToByte(msg.Pid, 16);
+                        byte modeResp = (byte)(msg.Obd2Mode + 0x40); // e.g. Mode 01 + 40 = 41
+
+                        // Response frame bytes: [Length, Mode + 40, PID, Data...]
+                        if (frame.Id == respId && frame.Length >= 3 && frame.Data[1] == modeResp && frame.Data[2] == pid)
+                        {
+                            isMatch = true;
+                        }
                     }
+                    catch { }
                 }
             }
             else if (string.Equals(msg.Mode, "Raw", StringComparison.OrdinalIgnoreCase))
@@ -372,8 +376,13 @@ public sealed class CanBusSourceAdapter : SourceAdapterBase
                 }
                 else
                 {
-                    uint canId = Convert.ToUInt32(msg.CanId, 16);
-                    if (frame.Id == canId) isMatch = true;
+                    // A malformed canId matches no frame.
+                    try
+                    {
+                        uint canId = Convert.ToUInt32(msg.CanId, 16);
+                        if (frame.Id == canId) isMatch = true;
+                    }
+                    catch { }
                 }
             }
             else if (string.Equals(msg.Mode, "J1939", StringComparison.OrdinalIgnoreCase))
@@ -574,9 +583,9 @@ public sealed class CanBusSourceAdapter : SourceAdapterBase
                 }
             }
 
-            // Always sent as a standard frame with 8 bytes; a message with no canId fails the
-            // parse and is reported as a write error.
-            var frame = new CanFrame { Id = Convert.ToUInt32(msgDef.CanId, 16), Data = frameBytes };
+            // Always sent as a standard frame with 8 bytes; a message with no canId is reported as
+            // a write error, as Convert would read a null id as 0.
+            var frame = new CanFrame { Id = Convert.ToUInt32(msgDef.CanId ?? throw new InvalidOperationException($"Message '{msgDef.MessageType}' has no canId."), 16), Data = frameBytes };
             await _canInterface.WriteAsync(frame, ct);
             return new SourceWriteResult { Success = true };
         }
@@ -623,13 +632,13 @@ public sealed class CanBusSourceAdapter : SourceAdapterBase
                 var targetField = msgDef.Fields.FirstOrDefault(f => f.Writable && f.ValueType.Equals("Double", StringComparison.OrdinalIgnoreCase));
                 if (targetField == null) return new SourceCommandResult { Success = false, Error = "No writable numeric field found." };
 
-                // Parsed with the current culture, so the decimal separator depends on the host
-                // locale.
-                if (double.TryParse(valStr, out double physicalValue))
+                // Parsed with the invariant culture, so the decimal separator is '.' whatever the
+                // host locale.
+                if (double.TryParse(valStr, CultureInfo.InvariantCulture, out double physicalValue))
                 {
                     byte[] frameBytes = new byte[8];
                     CanBusFrameEncoder.EncodeRaw(frameBytes, physicalValue, targetField);
-                    await _canInterface.WriteAsync(new CanFrame { Id = Convert.ToUInt32(msgDef.CanId, 16), Data = frameBytes }, ct);
+                    await _canInterface.WriteAsync(new CanFrame { Id = Convert.ToUInt32(msgDef.CanId ?? throw new InvalidOperationException($"Message '{msgDef.MessageType}' has no canId."), 16), Data = frameBytes }, ct);
                     return new SourceCommandResult { Success = true, Message = "Signal frame sent." };
                 }
                 return new SourceCommandResult { Success = false, Error = "Invalid numeric value." };

@@ -135,6 +135,10 @@ public sealed class Elm327BusInterface : ICanBusInterface
     private void TryParseFrame(string line)
     {
         var parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        // With spaces off (ATS0) a frame is one token, e.g. "7E803410D00": the three-digit ID, then
+        // two hex digits a byte, split here into the tokens of a spaced line.
+        var packed = parts.Length == 1 ? FrameRegex.Match(parts[0]) : Match.Empty;
+        if (packed.Success) parts = [packed.Groups[1].Value, .. packed.Groups[2].Value.Chunk(2).Select(c => new string(c))];
         // A line needs an ID and at least one more token; single-token replies such as "OK" are
         // ignored.
         if (parts.Length < 2) return;

@@ -70,9 +70,10 @@ public sealed partial class PcanBusInterface : ICanBusInterface
             {
                 if (attempt == 0) Thread.Sleep(10);
             }
-            else if (status == TPCANStatus.PCAN_ERROR_ILLHW || status == TPCANStatus.PCAN_ERROR_NETINUSE)
+            else if (attempt == 0 && (status == TPCANStatus.PCAN_ERROR_ILLHW || status == TPCANStatus.PCAN_ERROR_NETINUSE))
             {
-                // Transient hardware/network states: wait, then try once more
+                // Transient hardware/network states: wait, then try once more; a second failure is
+                // reported below, so an unplugged adapter reconnects
                 Thread.Sleep(100);
             }
             else
