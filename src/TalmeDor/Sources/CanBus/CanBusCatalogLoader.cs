@@ -102,11 +102,10 @@ public sealed class CanBusCatalogLoader
 
         var msgId = msg.MessageType;
 
-        // Despite the variable name, entries are joined with ";", each "name:type", e.g.
-        // "rpm:double;gear:int".
-        var commaSeparatedFields = string.Join(";", msg.Fields.Select(f => f.Name + ":" + MapValueType(f.ValueType).ToString().ToLowerInvariant()));
+        // Entries are joined with ";", each "name:type", e.g. "rpm:double;gear:int".
+        var semicolonSeparatedFields = string.Join(";", msg.Fields.Select(f => f.Name + ":" + MapValueType(f.ValueType).ToString().ToLowerInvariant()));
         var writableFields = msg.Fields.Where(f => f.Writable).ToList();
-        var commaSeparatedWritableFields = string.Join(";", writableFields.Select(f => f.Name + ":" + MapValueType(f.ValueType).ToString().ToLowerInvariant()));
+        var semicolonSeparatedWritableFields = string.Join(";", writableFields.Select(f => f.Name + ":" + MapValueType(f.ValueType).ToString().ToLowerInvariant()));
 
         var msgItem = new SourceItemDescriptor
         {
@@ -124,7 +123,7 @@ public sealed class CanBusCatalogLoader
                 ["can.canId"] = msg.CanId ?? "",
                 ["can.mode"] = msg.Mode ?? "",
                 ["can.pid"] = msg.Pid ?? "",
-                ["graph.fields"] = commaSeparatedFields,
+                ["graph.fields"] = semicolonSeparatedFields,
                 ["event.family"] = "EVENT",
                 ["event.type"] = msg.MessageType
             }
@@ -134,7 +133,7 @@ public sealed class CanBusCatalogLoader
         // least one writable field.
         if (msg.Writable && writableFields.Count > 0)
         {
-            msgItem.Metadata["graph.writeFields"] = commaSeparatedWritableFields;
+            msgItem.Metadata["graph.writeFields"] = semicolonSeparatedWritableFields;
             msgItem.Parameters = writableFields.Select(f => new SourceCommandParameterDescriptor
             {
                 Name = f.Name,

@@ -20,8 +20,8 @@ public static class J1939ProtocolHandler
 
         uint id = frame.Id;
         byte sa = (byte)(id & 0xFF);
-        byte pgn_low = (byte)((id >> 8) & 0xFF);
-        byte pgn_high = (byte)((id >> 16) & 0xFF);
+        byte pduSpecific = (byte)((id >> 8) & 0xFF);
+        byte pduFormat = (byte)((id >> 16) & 0xFF);
         byte dataPage = (byte)((id >> 24) & 0x01);
         byte extDataPage = (byte)((id >> 25) & 0x01);
         byte priority = (byte)((id >> 26) & 0x07);
@@ -31,16 +31,16 @@ public static class J1939ProtocolHandler
 
         // PDU1 (PF below 240) is addressed: the PS byte is the destination and is left out of the
         // PGN. PDU2 is broadcast, PS is part of the PGN and the destination stays 0xFF (global).
-        if (pgn_high < 240)
+        if (pduFormat < 240)
         {
             // PDU1 format
-            pgn = (uint)(extDataPage << 17) | (uint)(dataPage << 16) | (uint)(pgn_high << 8);
-            da = pgn_low;
+            pgn = (uint)(extDataPage << 17) | (uint)(dataPage << 16) | (uint)(pduFormat << 8);
+            da = pduSpecific;
         }
         else
         {
             // PDU2 format
-            pgn = (uint)(extDataPage << 17) | (uint)(dataPage << 16) | (uint)(pgn_high << 8) | pgn_low;
+            pgn = (uint)(extDataPage << 17) | (uint)(dataPage << 16) | (uint)(pduFormat << 8) | pduSpecific;
         }
 
         return new J1939Info

@@ -39,8 +39,8 @@ public static class CanBusSourceSettingsCodec
         if (s.TryGetValue(KeyBitrateKbps, out var br) && int.TryParse(br, out var bkbps))
             opts.BitrateKbps = bkbps;
 
-        if (s.TryGetValue(KeyBitrateAutoDetect, out var bad) && bool.TryParse(bad, out var baD))
-            opts.BitrateAutoDetect = baD;
+        if (s.TryGetValue(KeyBitrateAutoDetect, out var autoDetectRaw) && bool.TryParse(autoDetectRaw, out var autoDetect))
+            opts.BitrateAutoDetect = autoDetect;
 
         if (s.TryGetValue(KeyCatalogPath, out var catPath) && !string.IsNullOrWhiteSpace(catPath))
             opts.CatalogPath = catPath;
