@@ -27,7 +27,7 @@ public class CanBusPluginDefinition : ISourcePluginDefinition
 
     public object CreateEditorViewModel(IServiceProvider services, SourceDto? source)
     {
-        var ipc = services.GetService(typeof(Norrelio.Services.Ipc.IIpcClient)) as Norrelio.Services.Ipc.IIpcClient;
+        var ipc = services.GetService(typeof(IIpcClient)) as IIpcClient;
         // The view model never receives null, so a new source is given a DTO carrying this
         // plugin's type id.
         SourceDto src = source ?? new SourceDto { SourceType = SourceTypeId };

@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using ElviZo.Contracts.Sources;
 using ElviZo.Contracts.Sources.CanBus;
-using TalmeDor.Sources.CanBus;
 
 namespace TalmeDor.Sources.CanBus;
 

@@ -21,7 +21,7 @@ public static class CanBusFrameEncoder
         {
             // The Motorola bit order matches DecodeRaw, so encoding and then decoding a field
             // gives back the same raw value: after bit 0 of a byte comes bit 7 of the next byte.
-            int bitPos = field.StartBit!.Value;
+            int bitPos = field.StartBit.Value;
             for (int i = 0; i < bitLength; i++, bitPos = bitPos % 8 == 0 ? bitPos + 15 : bitPos - 1)
             {
                 int byteIdx = bitPos / 8;
@@ -42,7 +42,7 @@ public static class CanBusFrameEncoder
         {
             for (int i = 0; i < bitLength; i++)
             {
-                int bitPos = field.StartBit!.Value + i;
+                int bitPos = field.StartBit.Value + i;
                 int byteIdx = bitPos / 8;
                 int bitIdx = bitPos % 8;
                 if (byteIdx < frameData.Length)

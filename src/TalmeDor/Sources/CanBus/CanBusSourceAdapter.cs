@@ -416,10 +416,9 @@ public sealed class CanBusSourceAdapter : SourceAdapterBase
                     else if (string.Equals(field.Name, "data", StringComparison.OrdinalIgnoreCase) || string.Equals(field.Name, "raw", StringComparison.OrdinalIgnoreCase)) valObj = frame.DataHex;
                     else
                     {
-                        double physical = string.Equals(msg.Mode, "OBD2", StringComparison.OrdinalIgnoreCase)
+                        valObj = string.Equals(msg.Mode, "OBD2", StringComparison.OrdinalIgnoreCase)
                             ? CanBusFrameDecoder.DecodeObd2(frame, field)
                             : CanBusFrameDecoder.DecodeRaw(frame, field);
-                        valObj = physical;
                     }
 
                     if (valObj != null)

@@ -1,12 +1,11 @@
 using Peak.Can.Basic.BackwardCompatibility;
-using TalmeDor.Sources.CanBus;
 
 namespace TalmeDor.Sources.CanBus;
 
 /// <summary>
 /// CAN bus interface implementation using PEAK PCAN-USB adapter (via PCAN-Basic.NET).
 /// </summary>
-public sealed partial class PcanBusInterface : ICanBusInterface
+public sealed class PcanBusInterface : ICanBusInterface
 {
     private readonly ushort _channel;
     private readonly TPCANBaudrate _baudrate;
@@ -58,8 +57,8 @@ public sealed partial class PcanBusInterface : ICanBusInterface
                 {
                     Id = msg.ID,
                     Data = new byte[msg.LEN],
-                    IsExtendedFrame = ((byte)msg.MSGTYPE & (byte)TPCANMessageType.PCAN_MESSAGE_EXTENDED) != 0,
-                    IsRtr = ((byte)msg.MSGTYPE & (byte)TPCANMessageType.PCAN_MESSAGE_RTR) != 0,
+                    IsExtendedFrame = (msg.MSGTYPE & TPCANMessageType.PCAN_MESSAGE_EXTENDED) != 0,
+                    IsRtr = (msg.MSGTYPE & TPCANMessageType.PCAN_MESSAGE_RTR) != 0,
                     Timestamp = DateTimeOffset.UtcNow
                 };
                 // Only LEN bytes are copied out of the fixed driver data buffer.
@@ -73,7 +72,7 @@ public sealed partial class PcanBusInterface : ICanBusInterface
             else if (attempt == 0 && (status == TPCANStatus.PCAN_ERROR_ILLHW || status == TPCANStatus.PCAN_ERROR_NETINUSE))
             {
                 // Transient hardware/network states: wait, then try once more; a second failure is
-                // reported below, so an unplugged adapter reconnects
+                // reported below, so an unplugged adapter reconnects.
                 Thread.Sleep(100);
             }
             else

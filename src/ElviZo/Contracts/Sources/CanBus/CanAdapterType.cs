@@ -5,11 +5,11 @@ namespace ElviZo.Contracts.Sources.CanBus;
 /// </summary>
 public enum CanAdapterType
 {
+    PcanUsb,
+    Elm327,
     /// <summary>
     /// Slcan has no implementation among the interfaces here.
     /// </summary>
-    PcanUsb,
-    Elm327,
     Slcan,
     SocketCan,
     TcpBridge,
