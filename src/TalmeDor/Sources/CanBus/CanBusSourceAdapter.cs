@@ -295,6 +295,12 @@ public sealed class CanBusSourceAdapter : SourceAdapterBase
         _ => new PcanBusInterface(_options.DeviceHandle, _options.BitrateKbps)
     };
 
+    /// <summary>
+    /// The message's hex canId; a message without one throws, as Convert would read a null id as 0.
+    /// </summary>
+    private static uint ParseCanId(CanBusCatalogMessage msg) =>
+        Convert.ToUInt32(msg.CanId ?? throw new InvalidOperationException($"Message '{msg.MessageType}' has no canId."), 16);
+
     private async Task PollObd2Async(CancellationToken ct)
     {
         if (_canInterface == null || !_canInterface.IsOpen) return;
@@ -583,8 +589,8 @@ public sealed class CanBusSourceAdapter : SourceAdapterBase
             }
 
             // Always sent as a standard frame with 8 bytes; a message with no canId is reported as
-            // a write error, as Convert would read a null id as 0.
-            var frame = new CanFrame { Id = Convert.ToUInt32(msgDef.CanId ?? throw new InvalidOperationException($"Message '{msgDef.MessageType}' has no canId."), 16), Data = frameBytes };
+            // a write error.
+            var frame = new CanFrame { Id = ParseCanId(msgDef), Data = frameBytes };
             await _canInterface.WriteAsync(frame, ct);
             return new SourceWriteResult { Success = true };
         }
@@ -637,7 +643,7 @@ public sealed class CanBusSourceAdapter : SourceAdapterBase
                 {
                     byte[] frameBytes = new byte[8];
                     CanBusFrameEncoder.EncodeRaw(frameBytes, physicalValue, targetField);
-                    await _canInterface.WriteAsync(new CanFrame { Id = Convert.ToUInt32(msgDef.CanId ?? throw new InvalidOperationException($"Message '{msgDef.MessageType}' has no canId."), 16), Data = frameBytes }, ct);
+                    await _canInterface.WriteAsync(new CanFrame { Id = ParseCanId(msgDef), Data = frameBytes }, ct);
                     return new SourceCommandResult { Success = true, Message = "Signal frame sent." };
                 }
                 return new SourceCommandResult { Success = false, Error = "Invalid numeric value." };
